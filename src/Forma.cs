@@ -34,6 +34,15 @@ namespace Skype2Expressivo
         public SKYPE4COMLib.Skype skype;
         public SKYPE4COMLib.SkypeClass cSkype;
         public string tresc_czytana;
+        public Forma()
+        {
+            InitializeComponent();
+            skype = new Skype();
+            skype.MessageStatus += new _ISkypeEvents_MessageStatusEventHandler(Skype_GetMessage);
+            cSkype = new SkypeClass();
+            cSkype._ISkypeEvents_Event_AttachmentStatus += new _ISkypeEvents_AttachmentStatusEventHandler(OurAttachmentStatus);
+            read_config();
+        }
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))
