@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -28,6 +29,8 @@ namespace Skype2Expressivo.Tests
         private readonly string home = Directory.GetCurrentDirectory();
         private TcpClient connection;
         private string received = "";
+        private readonly List<string> boxes = new List<string>();
+        private readonly System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer();
 
         public JobsTests()
         {
@@ -35,10 +38,27 @@ namespace Skype2Expressivo.Tests
             port = ((IPEndPoint)server.LocalEndpoint).Port;
             Directory.CreateDirectory(folder);
             Directory.SetCurrentDirectory(folder);
+            // Closes every message box, from a Forms timer that ticks in the box's modal loop,
+            // and keeps its text (Mono's MessageBoxForm holds it), so that no box hangs a test.
+            closer.Interval = 50;
+            closer.Tick += delegate
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    FieldInfo field = form.GetType().GetField("msgbox_text", Private);
+                    if (field != null)
+                    {
+                        boxes.Add((string)field.GetValue(form));
+                        form.Close();
+                    }
+                }
+            };
+            closer.Start();
         }
 
         public void Dispose()
         {
+            closer.Dispose();
             foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
             {
                 form.Dispose();
@@ -100,31 +120,13 @@ namespace Skype2Expressivo.Tests
         }
 
         /// <summary>
-        /// Runs the action and closes the message box that it shows from a Forms timer, which ticks
-        /// in the box's modal loop; returns the box's text (Mono's MessageBoxForm holds it).
+        /// Runs the action and returns the text of the message box that it shows, or null.
         /// </summary>
-        private static string Box(Action action)
+        private string Box(Action action)
         {
-            string text = null;
-            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer())
-            {
-                timer.Interval = 50;
-                timer.Tick += delegate
-                {
-                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-                    {
-                        FieldInfo field = form.GetType().GetField("msgbox_text", Private);
-                        if (field != null)
-                        {
-                            text = (string)field.GetValue(form);
-                            form.Close();
-                        }
-                    }
-                };
-                timer.Start();
-                action();
-            }
-            return text;
+            int seen = boxes.Count;
+            action();
+            return boxes.Skip(seen).FirstOrDefault();
         }
 
         private static T Get<T>(Forma forma, string field)
