@@ -36,8 +36,17 @@ namespace Skype2Expressivo
             // The writer is not disposed, because disposing it would also close the network
             // stream.
             StreamWriter writer = new StreamWriter(stream, coding);
-            writer.WriteLine(message);
-            writer.Flush();
+            try
+            {
+                writer.WriteLine(message);
+                writer.Flush();
+            }
+            catch (IOException)
+            {
+                // The server dropped the link while Connected still read true. The failed write
+                // clears Connected, so the next message reconnects.
+                return false;
+            }
 
             return true;
         }
@@ -93,6 +102,10 @@ namespace Skype2Expressivo
         {
             try
             {
+                if (socket != null)
+                {
+                    socket.Close();
+                }
                 socket = new TcpClient(Expressivo_ip, Expressivo_port);
                 // Pushes the stored speed and volume to the new connection. The socket is already
                 // set, so send_message does not call connect again.

@@ -378,9 +378,10 @@ namespace Skype2Expressivo
         /// </summary>
         private void read_config()
         {
+            XmlTextReader xmlTextReader = null;
             try
             {
-                XmlTextReader xmlTextReader = new XmlTextReader("config.xml");
+                xmlTextReader = new XmlTextReader("config.xml");
                 xmlTextReader.XmlResolver = null;
                 while (xmlTextReader.Read())
                 {
@@ -468,6 +469,15 @@ namespace Skype2Expressivo
             {
                 MessageBox.Show(e.Message);
             }
+            finally
+            {
+                // A failed parse skips the Close above; the file must not stay open for the
+                // rewrite on close.
+                if (xmlTextReader != null)
+                {
+                    xmlTextReader.Close();
+                }
+            }
         }
 
         private void checkBox2_CheckedChanged(object sender, EventArgs e)
@@ -489,8 +499,8 @@ namespace Skype2Expressivo
 
         /// <summary>
         /// Bound to checkBox4, the start-with-Windows option. The stored path is built from the
-        /// current directory, not from the executable's location. Unticking when no value exists
-        /// makes DeleteValue throw, and the error is shown.
+        /// executable's folder. Unticking when no value exists makes DeleteValue throw, and the
+        /// error is shown.
         /// </summary>
         private void checkBox1_CheckedChanged(object sender, EventArgs e)
         {
@@ -501,7 +511,7 @@ namespace Skype2Expressivo
                 rk = rk.OpenSubKey(StartUpKeyPath, true);
                 if (checkBox4.Checked == true)
                 {
-                    rk.SetValue("Skype2Expressivo", System.IO.Directory.GetCurrentDirectory() + @"\Skype2Expressivo.exe");
+                    rk.SetValue("Skype2Expressivo", Application.StartupPath + @"\Skype2Expressivo.exe");
                 }
                 else
                 {
@@ -511,6 +521,13 @@ namespace Skype2Expressivo
             catch (Exception e1)
             {
                 MessageBox.Show(e1.Message);
+            }
+            finally
+            {
+                if (rk != null)
+                {
+                    rk.Close();
+                }
             }
 
         }

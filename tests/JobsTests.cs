@@ -252,7 +252,7 @@ namespace Skype2Expressivo.Tests
         }
 
         [Fact]
-        public void VolumeAndSpeed_ServerDownAtStartIsShownAndSendConnects()
+        public void VolumeAndSpeed_ServerDownOrDroppedThenSendConnects()
         {
             server.Stop();
             Forma forma = null;
@@ -264,21 +264,37 @@ namespace Skype2Expressivo.Tests
             Assert.Equal("Spd|0", Next());
             Assert.Equal("Vol|70", Next());
             Assert.Equal("Vol|70", Next());
+            // The server drops the link while Connected still reads true: a write fails, and a
+            // later send connects again.
+            connection.Close();
+            connection = null;
+            for (int i = 0; i < 3; i++)
+            {
+                Call(forma, "volume_Scroll");
+                Thread.Sleep(50);
+            }
+            Assert.Equal("Spd|0", Next());
+            Assert.Equal("Vol|70", Next());
+            Assert.Equal("Vol|70", Next());
         }
 
         [Fact]
         public void StartWithWindows_WritesAndDeletesRunValue()
         {
-            // Windows has the Run key; the path is written as the handler writes it, so that Mono
-            // shares one key between the two.
-            RegistryKey run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run\");
+            // Windows has the Run key. The handler closes its key after each change, so the test
+            // opens the key afresh for each look.
+            const string path = @"Software\Microsoft\Windows\CurrentVersion\Run\";
+            Registry.CurrentUser.CreateSubKey(path).Close();
+            Func<RegistryKey> run = () => Registry.CurrentUser.OpenSubKey(path, true);
             CheckBox option = Get<CheckBox>(Start(), "checkBox4");
             option.Checked = true;
-            Assert.EndsWith("Skype2Expressivo.exe", (string)run.GetValue("Skype2Expressivo"));
+            Assert.EndsWith("Skype2Expressivo.exe", (string)run().GetValue("Skype2Expressivo"));
             option.Checked = false;
-            Assert.Null(run.GetValue("Skype2Expressivo"));
+            Assert.Null(run().GetValue("Skype2Expressivo"));
             option.Checked = true;
-            run.DeleteValue("Skype2Expressivo");
+            RegistryKey key = run();
+            key.DeleteValue("Skype2Expressivo");
+            key.Close();
             Assert.NotNull(Box(() => option.Checked = false));
         }
 
