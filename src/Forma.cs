@@ -132,7 +132,7 @@ namespace Skype2Expressivo
             resources.ApplyResources(this.checkBox4, "checkBox4");
             this.checkBox4.Name = "checkBox4";
             this.checkBox4.UseVisualStyleBackColor = true;
-            this.checkBox4.CheckedChanged += new System.EventHandler(this.checkBox1_CheckedChanged);
+            this.checkBox4.CheckedChanged += new System.EventHandler(this.checkBox4_CheckedChanged);
             // 
             // checkBox2
             // 
@@ -502,7 +502,7 @@ namespace Skype2Expressivo
         /// executable's folder. Unticking when no value exists makes DeleteValue throw, and the
         /// error is shown.
         /// </summary>
-        private void checkBox1_CheckedChanged(object sender, EventArgs e)
+        private void checkBox4_CheckedChanged(object sender, EventArgs e)
         {
             RegistryKey rk = Registry.CurrentUser;
             const string StartUpKeyPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Run\\";
