@@ -17,10 +17,10 @@ using Xunit;
 namespace Skype2Expressivo.Tests
 {
     /// <summary>
-    /// One test a job, through Forma as Program creates it, in a working folder of its own whose
+    /// Tests through Forma as Program creates it, in a working folder of its own whose
     /// config.xml points at a TcpListener on loopback standing in for the speech server.
     /// </summary>
-    public class JobsTests : IDisposable
+    public class FormaTests : IDisposable
     {
         private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
         private TcpListener server = new TcpListener(IPAddress.Loopback, 0);
@@ -32,7 +32,7 @@ namespace Skype2Expressivo.Tests
         private readonly List<string> boxes = new List<string>();
         private readonly System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer();
 
-        public JobsTests()
+        public FormaTests()
         {
             server.Start();
             port = ((IPEndPoint)server.LocalEndpoint).Port;
